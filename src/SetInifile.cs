@@ -31,7 +31,7 @@ namespace TalviVel
                 //완료 후에도 닫아줘야 함.
                 fileExtName = Path.GetExtension(INIPath);
 
-                if (fileExtName == ".lst")
+                if (fileExtName == ".lng" || fileExtName == ".cfg" || fileExtName == ".lst")
                 {
                     stmW.Close();
                 }
@@ -50,7 +50,7 @@ namespace TalviVel
             }
 
             //If all is ok, assign ini path to internal variables
-            FilePath = INIPath;
+            FilePath = Path.GetFullPath(INIPath);
 
 
             //확장자가 lng, cfg, lst인 경우 암호화를 하지 않는다.

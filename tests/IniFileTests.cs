@@ -26,6 +26,7 @@ namespace TalviVel.Tests
             set.SetBoolVale("Main", "Ready", true);
             set.SetStrValue("Main", "Size", "large");
             Assert.True(set.INIFileExist());
+            Assert.StartsWith("[Main]", File.ReadAllText(path));
 
             var get = new GetIniFile(path);
             Assert.True(get.INIFileExist());
