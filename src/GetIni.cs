@@ -125,7 +125,7 @@ namespace TalviVel
             string[] ret;
             int retVal;
 
-            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * sizeof(char));
 
             if (isCorrectExtName == true && AES.FileExist(TempFilePath) == false)
             {
@@ -157,7 +157,7 @@ namespace TalviVel
             int valLength;
             string[] ret;
 
-            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr ptr = Marshal.AllocCoTaskMem(MaxSectionSize * sizeof(char));
 
             if (isCorrectExtName == true && AES.FileExist(TempFilePath) == false)
             {
