@@ -284,7 +284,7 @@ namespace TalviVel
         /// <param name="outputFileName">출력파일</param>
         public bool Encryption(string inputFileName, string outputFileName)
         {
-            bool bResult = true;
+            bool bResult = false;
 
             FileInfo fi = new FileInfo(inputFileName);
             if (fi.Exists != true)
@@ -342,7 +342,7 @@ namespace TalviVel
         /// <returns>false or true</returns>
         public bool Decryption(string inputFileName, string outputFileName)
         {
-            bool bResult = true;
+            bool bResult = false;
 
             FileInfo finfo = new FileInfo(inputFileName);
             if (finfo.Exists != true)
@@ -404,6 +404,7 @@ namespace TalviVel
                 //로컬 사용자 폴더
                 RegistryKey regkey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders");
                 string LocalAppDataPath = (string)regkey.GetValue("Local AppData");
+                regkey.Close();
 
                 strTempFile = Path.GetFileNameWithoutExtension(fileName) + "_temp" + Path.GetExtension(fileName);
 
