@@ -108,7 +108,7 @@ namespace TalviVel
                     {
                         cs.Write(data, 0, data.Length);
                         cs.FlushFinalBlock();
-                        encrypted = ms.ToArray(); ;
+                        encrypted = ms.ToArray();
                     }
                 }
             }
