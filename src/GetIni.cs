@@ -222,8 +222,7 @@ namespace TalviVel
             else
             {
                 string s = Marshal.PtrToStringAuto(ptr, valLength - 1);//remove final null character
-                string[] tmp = s.Split('\0');//separate it by a null character
-                ret = tmp;
+                ret = s.Split('\0');//separate it by a null character
             }
             return ret;
         }
